@@ -1,0 +1,145 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using MirrorDesk.Net;
+using Xunit;
+
+namespace MirrorDesk.Tests;
+
+public class ServerTests : ServerTest
+{
+    [Fact]
+    public void BeaconAnnouncesThePcAndFollowsItsName()
+    {
+        using var listener = new UdpClient(MirrorServer.UdpPort);
+        listener.Client.ReceiveTimeout = 3000;
+        JsonElement Next()
+        {
+            IPEndPoint? from = null;
+            return JsonDocument.Parse(listener.Receive(ref from)).RootElement;
+        }
+
+        var beacon = Next();
+        Assert.Equal("mirrordesk", beacon.GetProperty("id").GetString());
+        Assert.Equal(2, beacon.GetProperty("v").GetInt32());
+        Assert.Equal(Settings.DeviceId, beacon.GetProperty("did").GetString());
+        Assert.Equal(Settings.DeviceName, beacon.GetProperty("name").GetString());
+        Assert.Equal(MirrorServer.TcpPort, beacon.GetProperty("port").GetInt32());
+
+        Settings.DeviceName = "Renamed PC";
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (Next().GetProperty("name").GetString() != "Renamed PC")
+            Assert.True(DateTime.UtcNow < deadline, "the new name never showed in a beacon");
+    }
+
+    [Fact]
+    public void PairsWithTheCodeThenRetiresIt()
+    {
+        var code = Settings.PairCode;
+        var connected = Connected();
+        byte[] key;
+        using (var phone = Phone.Connect())
+        {
+            Assert.Equal(Settings.DeviceId, phone.Hello("phone-1", code).GetProperty("did").GetString());
+            var answer = phone.Prove();
+            Assert.True(answer.GetProperty("ok").GetBoolean());
+            Assert.Equal(phone.Proof("pc"), answer.GetProperty("proof").GetBytesFromBase64());
+
+            var packet = phone.ReadSealed();
+            Assert.Equal(4, packet[0]);
+            key = packet[9..41];
+            Assert.Equal("phone-1", Encoding.ASCII.GetString(packet[41..]));
+            Assert.True(connected.Wait(5000));
+        }
+
+        var saved = Settings.Load();
+        var paired = Assert.Single(saved.Phones);
+        Assert.Equal("phone-1", paired.Id);
+        Assert.Equal(Convert.ToBase64String(key), paired.Key());
+        Assert.NotEqual(code, saved.PairCode);
+
+        using var again = Phone.Connect();
+        again.Hello("phone-2", code);
+        Assert.Equal("wrong code", again.Prove().GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void PairedPhoneLogsInWithItsKey()
+    {
+        var key = RandomNumberGenerator.GetBytes(32);
+        var before = new DateTime(2025, 1, 1);
+        Settings.Phones.Add(new PairedPhone { Id = "phone-1", Name = "Old name", KeyProtected = PairedPhone.Protect(key), Since = before, LastSeen = before });
+        Settings.Save();
+        var connected = Connected();
+
+        using var phone = Phone.Connect();
+        phone.Hello("phone-1", Convert.ToBase64String(key), auth: "key");
+        var answer = phone.Prove();
+        Assert.True(answer.GetProperty("ok").GetBoolean());
+        Assert.Equal(phone.Proof("pc"), answer.GetProperty("proof").GetBytesFromBase64());
+        Assert.True(connected.Wait(5000));
+
+        var paired = Assert.Single(Settings.Load().Phones);
+        Assert.True(paired.LastSeen > before);
+        Assert.Equal("Test phone", paired.Name);
+    }
+
+    [Fact]
+    public void ForgetRemovesThePhone()
+    {
+        Settings.Phones.Add(new PairedPhone { Id = "phone-1", KeyProtected = PairedPhone.Protect(new byte[32]) });
+        Settings.Save();
+        bool changed = false;
+        Server.StateChanged += () => changed = true;
+
+        Server.Forget("phone-1");
+
+        Assert.Empty(Settings.Load().Phones);
+        Assert.True(changed);
+    }
+}
+
+public class RefusalTests : ServerTest
+{
+    [Fact]
+    public void OldAppIsToldToUpdate()
+    {
+        using var phone = Phone.Connect();
+        phone.Send(new { name = "Old phone" });
+        var answer = phone.Read();
+        Assert.False(answer.GetProperty("ok").GetBoolean());
+        Assert.Equal("update", answer.GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void FifthWrongCodeMakesANewCode()
+    {
+        var code = Settings.PairCode;
+        var wrong = code == "000000" ? "111111" : "000000";
+        var changed = new ManualResetEventSlim();
+        Server.StateChanged += changed.Set;
+
+        for (int i = 1; i <= 5; i++)
+        {
+            if (i == 5) Assert.False(changed.Wait(300), "the code was renewed before the fifth wrong one");
+            using var phone = Phone.Connect();
+            phone.Hello("phone-1", wrong);
+            Assert.Equal("wrong code", phone.Prove().GetProperty("reason").GetString());
+        }
+
+        Assert.True(changed.Wait(5000));
+        Assert.NotEqual(code, Settings.PairCode);
+        Assert.Equal(Settings.PairCode, Settings.Load().PairCode);
+    }
+
+    [Fact]
+    public void UnknownKeyIsNotPaired()
+    {
+        using var phone = Phone.Connect();
+        var answer = phone.Hello("stranger", Convert.ToBase64String(new byte[32]), auth: "key");
+        Assert.False(answer.GetProperty("ok").GetBoolean());
+        Assert.Equal("not paired", answer.GetProperty("reason").GetString());
+    }
+}
