@@ -14,7 +14,6 @@ namespace MirrorDesk.Tests;
 sealed class Phone : IDisposable
 {
     readonly ECDiffieHellman _ec = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-    readonly byte[] _nonce = RandomNumberGenerator.GetBytes(16);
     AesGcm? _tx, _rx;
     byte[] _confirm = [];
     ulong _txCount, _rxCount;
@@ -30,7 +29,7 @@ sealed class Phone : IDisposable
         }
     }
 
-    public byte[] Nonce => _nonce;
+    public byte[] Nonce { get; } = RandomNumberGenerator.GetBytes(16);
 
     /// <summary>The same HKDF as the PC, with the phone's keys first in the info.</summary>
     public void Derive(byte[] pcPub, byte[] pcNonce, string secret)
@@ -42,7 +41,7 @@ sealed class Phone : IDisposable
         });
         var shared = _ec.DeriveRawSecretAgreement(peer.PublicKey);
         var salt = SHA256.HashData(Encoding.UTF8.GetBytes("mirrordesk-code:" + secret));
-        byte[] info = [.. "mirrordesk v2"u8, .. PublicKey, .. _nonce, .. pcPub, .. pcNonce];
+        byte[] info = [.. "mirrordesk v2"u8, .. PublicKey, .. Nonce, .. pcPub, .. pcNonce];
         var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 96, salt, info);
         _tx = new AesGcm(keys.AsSpan(0, 32), 16);   // what the PC opens
         _rx = new AesGcm(keys.AsSpan(32, 32), 16);  // what the PC seals
@@ -85,7 +84,7 @@ sealed class Phone : IDisposable
     /// <summary>Sends the hello and, when the PC answers with its key, derives from the secret.</summary>
     public JsonElement Hello(string id, string secret, string auth = "code")
     {
-        Send(new { v = 2, name = "Test phone", id, w = 1080, h = 2400, auth, pub = Convert.ToBase64String(PublicKey), nonce = Convert.ToBase64String(_nonce) });
+        Send(new { v = 2, name = "Test phone", id, w = 1080, h = 2400, auth, pub = Convert.ToBase64String(PublicKey), nonce = Convert.ToBase64String(Nonce) });
         var reply = Read();
         if (reply.TryGetProperty("pub", out var pub))
             Derive(pub.GetBytesFromBase64(), reply.GetProperty("nonce").GetBytesFromBase64(), secret);
