@@ -99,6 +99,41 @@ public class ServerTests : ServerTest
         Assert.Empty(Settings.Load().Phones);
         Assert.True(changed);
     }
+
+    [Fact]
+    public void ComingBackReplacesTheOldSession()
+    {
+        using var holds = new Holds(Server);
+        var key = AddPhone("phone-1");
+        using var first = LogIn("phone-1", key);
+        var firstHeld = holds.Next();
+        using var second = LogIn("phone-1", key);
+        holds.Next();
+
+        Assert.Throws<EndOfStreamException>(() => first.Read());
+        // The old session ending leaves the slot to the new one.
+        firstHeld.End();
+        using var third = Phone.Connect();
+        third.Hello("phone-3", Settings.PairCode);
+        Assert.Equal("busy", third.Prove().GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void DisconnectClosesThePhoneInTheSlot()
+    {
+        using var holds = new Holds(Server);
+        using var phone = LogIn("phone-1", AddPhone("phone-1"));
+        var held = holds.Next();
+        var waiting = new ManualResetEventSlim();
+        Server.StateChanged += () => { if (Server.State == MirrorState.Waiting) waiting.Set(); };
+
+        Server.Disconnect();
+
+        Assert.Throws<EndOfStreamException>(() => phone.Read());
+        held.End();
+        Assert.True(waiting.IsSet);
+        Assert.Equal(MirrorState.Waiting, Server.State);
+    }
 }
 
 public class RefusalTests : ServerTest
@@ -132,6 +167,41 @@ public class RefusalTests : ServerTest
         Assert.True(changed.Wait(5000));
         Assert.NotEqual(code, Settings.PairCode);
         Assert.Equal(Settings.PairCode, Settings.Load().PairCode);
+    }
+
+    [Fact]
+    public void SecondPhoneIsBusy()
+    {
+        using var holds = new Holds(Server);
+        using var first = LogIn("phone-1", AddPhone("phone-1"));
+        holds.Next();
+        var code = Settings.PairCode;
+
+        using var second = Phone.Connect();
+        second.Hello("phone-2", code);
+        Assert.Equal("busy", second.Prove().GetProperty("reason").GetString());
+
+        var saved = Settings.Load();
+        Assert.Equal(code, saved.PairCode);
+        Assert.Equal("phone-1", Assert.Single(saved.Phones).Id);
+    }
+
+    [Fact]
+    public void WrongKeyIsNotPairedAndNeverRenewsTheCode()
+    {
+        AddPhone("phone-1");
+        var code = Settings.PairCode;
+
+        for (int i = 0; i < 5; i++)
+        {
+            using var phone = Phone.Connect();
+            phone.Hello("phone-1", Convert.ToBase64String(new byte[32]), auth: "key");
+            Assert.Equal("not paired", phone.Prove().GetProperty("reason").GetString());
+            // Read to the end, so the session is over before the code is looked at.
+            Assert.Throws<EndOfStreamException>(() => phone.Read());
+        }
+
+        Assert.Equal(code, Settings.PairCode);
     }
 
     [Fact]

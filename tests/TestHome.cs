@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using MirrorDesk.Net;
 using Xunit;
 
@@ -41,9 +43,70 @@ public abstract class ServerTest : TestHome
         return connected;
     }
 
+    /// <summary>Remembers a paired phone with a new key, and returns the key as the phone holds it.</summary>
+    protected string AddPhone(string id)
+    {
+        var key = RandomNumberGenerator.GetBytes(32);
+        Settings.Phones.Add(new PairedPhone { Id = id, KeyProtected = PairedPhone.Protect(key) });
+        Settings.Save();
+        return Convert.ToBase64String(key);
+    }
+
+    /// <summary>A phone logged in with its key and told "ok".</summary>
+    private protected static Phone LogIn(string id, string key)
+    {
+        var phone = Phone.Connect();
+        phone.Hello(id, key, auth: "key");
+        Assert.True(phone.Prove().GetProperty("ok").GetBoolean());
+        return phone;
+    }
+
     public override void Dispose()
     {
         Server.Dispose();
         base.Dispose();
+    }
+}
+
+/// <summary>
+/// Keeps connected sessions in the slot, as streaming phones would. The server raises StateChanged
+/// with Connected on the session's own thread once the slot is taken, before it builds the
+/// decoder; the handler waits there until that session is let go.
+/// </summary>
+sealed class Holds : IDisposable
+{
+    readonly ConcurrentQueue<Held> _new = new();
+    readonly ConcurrentBag<Held> _all = new();
+    readonly SemaphoreSlim _taken = new(0);
+
+    public Holds(MirrorServer server) => server.StateChanged += () =>
+    {
+        if (server.State != MirrorState.Connected) return;
+        var held = new Held(Thread.CurrentThread);
+        _all.Add(held); _new.Enqueue(held); _taken.Release();
+        held.Go.Wait(30_000);   // longer than a phone waits for a read
+    };
+
+    /// <summary>The next session to take the slot.</summary>
+    public Held Next()
+    {
+        Assert.True(_taken.Wait(5000), "no session took the slot");
+        _new.TryDequeue(out var held);
+        return held!;
+    }
+
+    // Lets every session go, so none outlives its test.
+    public void Dispose() { foreach (var held in _all) held.Go.Set(); }
+}
+
+sealed class Held(Thread thread)
+{
+    public readonly ManualResetEventSlim Go = new();
+
+    /// <summary>Lets the session go on and waits for it to end (off Windows, at the decoder).</summary>
+    public void End()
+    {
+        Go.Set();
+        Assert.True(thread.Join(5000), "the session did not end");
     }
 }
