@@ -89,8 +89,7 @@ public class ServerTests : ServerTest
     [Fact]
     public void ForgetRemovesThePhone()
     {
-        Settings.Phones.Add(new PairedPhone { Id = "phone-1", KeyProtected = PairedPhone.Protect(new byte[32]) });
-        Settings.Save();
+        AddPhone("phone-1");
         bool changed = false;
         Server.StateChanged += () => changed = true;
 

@@ -75,24 +75,22 @@ public abstract class ServerTest : TestHome
 /// </summary>
 sealed class Holds : IDisposable
 {
-    readonly ConcurrentQueue<Held> _new = new();
+    readonly BlockingCollection<Held> _new = new();
     readonly ConcurrentBag<Held> _all = new();
-    readonly SemaphoreSlim _taken = new(0);
 
     public Holds(MirrorServer server) => server.StateChanged += () =>
     {
         if (server.State != MirrorState.Connected) return;
         var held = new Held(Thread.CurrentThread);
-        _all.Add(held); _new.Enqueue(held); _taken.Release();
+        _all.Add(held); _new.Add(held);
         held.Go.Wait(30_000);   // longer than a phone waits for a read
     };
 
     /// <summary>The next session to take the slot.</summary>
     public Held Next()
     {
-        Assert.True(_taken.Wait(5000), "no session took the slot");
-        _new.TryDequeue(out var held);
-        return held!;
+        Assert.True(_new.TryTake(out var held, 5000), "no session took the slot");
+        return held;
     }
 
     // Lets every session go, so none outlives its test.
