@@ -30,6 +30,7 @@ public partial class MainWindow : Window
     forms.NotifyIcon? _tray;
     bool _quitting;
     bool _loading;
+    string? _portError;
 
     public MainWindow()
     {
@@ -40,10 +41,10 @@ public partial class MainWindow : Window
         // dispatcher, which it needs because Refresh touches UI elements.
         _server.StateChanged += () => Dispatcher.BeginInvoke(Refresh);
         _server.FrameReady += OnFrame;
-        // If the port can't be opened, the window still opens and the status card shows the
-        // exception message.
+        // If the port can't be opened, the window still opens and the status card keeps showing the
+        // exception message; Refresh leaves it there.
         try { _server.Start(); }
-        catch (Exception ex) { StatusShort.Text = "Can't open the network port"; StatusSub.Text = ex.Message; StatusDot.Fill = B("Bad"); }
+        catch (Exception ex) { _portError = ex.Message; StatusShort.Text = "Can't open the network port"; StatusSub.Text = ex.Message; StatusDot.Fill = B("Bad"); }
 
         _hideBar.Tick += (_, _) => { _hideBar.Stop(); if (_full) Fade(Bar, 0); };
 
@@ -183,9 +184,13 @@ public partial class MainWindow : Window
             lock (_frameGate) { _bmp = null; Screen.Source = null; }
             Title = "MirrorDesk";
             if (_tray != null) _tray.Text = "MirrorDesk: waiting for your phone";
-            StatusDot.Fill = B("Warn");
-            StatusShort.Text = "Waiting for your phone";
-            StatusSub.Text = _server.LastError != null ? "Last time: " + _server.LastError : "Code " + _s.PairCode[..3] + " " + _s.PairCode[3..];
+            // With no open port no phone can come, so the port error is not replaced.
+            if (_portError == null)
+            {
+                StatusDot.Fill = B("Warn");
+                StatusShort.Text = "Waiting for your phone";
+                StatusSub.Text = _server.LastError != null ? "Last time: " + _server.LastError : "Code " + _s.PairCode[..3] + " " + _s.PairCode[3..];
+            }
             WaitText.Text = _server.LastError != null ? "Disconnected: " + _server.LastError : "Waiting for your phone";
             ShowCode();
         }
@@ -376,7 +381,10 @@ public partial class MainWindow : Window
     {
         PhoneList.Children.Clear();
         PhonesEmpty.Visibility = _s.Phones.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        foreach (var p in _s.Phones.OrderByDescending(p => p.LastSeen))
+        // Sessions change the list on their own threads, so it is copied under its lock.
+        PairedPhone[] phones;
+        lock (_s.Phones) phones = _s.Phones.OrderByDescending(p => p.LastSeen).ToArray();
+        foreach (var p in phones)
         {
             var forget = new Button { Content = "Forget", Style = (Style)FindResource("Ghost"), VerticalAlignment = VerticalAlignment.Center };
             var id = p.Id;

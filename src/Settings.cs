@@ -89,11 +89,15 @@ public sealed class Settings
     public void Save()
     {
         string path = Path.Combine(Dir, "settings.json");
-        // 写临时文件再原子替换：掉电或杀进程发生在写到一半时，旧文件原样留着，而不是一个空/截断的文件让所有配对悄悄作废。
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, Json));
-        // The copy runs before the move, so .bak holds the previous committed file. A failed
-        // backup does not stop the save.
-        try { if (File.Exists(path)) File.Copy(path, path + ".bak", overwrite: true); } catch { }
-        File.Move(path + ".tmp", path, overwrite: true);
+        // 会话线程也会保存：同一把锁让列表在序列化时不被改动，也让两次保存不同时写同一个 .tmp。
+        lock (Phones)
+        {
+            // 写临时文件再原子替换：掉电或杀进程发生在写到一半时，旧文件原样留着，而不是一个空/截断的文件让所有配对悄悄作废。
+            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, Json));
+            // The copy runs before the move, so .bak holds the previous committed file. A failed
+            // backup does not stop the save.
+            try { if (File.Exists(path)) File.Copy(path, path + ".bak", overwrite: true); } catch { }
+            File.Move(path + ".tmp", path, overwrite: true);
+        }
     }
 }

@@ -153,7 +153,10 @@ public sealed class MirrorServer : IDisposable
             var pnonce = Convert.FromBase64String(Str(h, "nonce") ?? "");
 
             // An empty id never matches a stored phone, even one stored with an empty id.
-            var known = _s.Phones.FirstOrDefault(p => p.Id == phoneId && phoneId.Length > 0);
+            // The list is shared with other sessions and Forget, so it is only read or changed
+            // under its own lock.
+            PairedPhone? known;
+            lock (_s.Phones) known = _s.Phones.FirstOrDefault(p => p.Id == phoneId && phoneId.Length > 0);
             string? secret;
             if (keyAuth)
             {
@@ -234,9 +237,12 @@ public sealed class MirrorServer : IDisposable
                 // A phone that sent no id gets 12 lowercase hex characters.
                 if (phoneId.Length == 0) phoneId = Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
                 // Pairing again replaces the older entry with the same id.
-                _s.Phones.RemoveAll(p => p.Id == phoneId);
-                known = new PairedPhone { Id = phoneId, Name = name, KeyProtected = PairedPhone.Protect(key), Since = DateTime.Now };
-                _s.Phones.Add(known);
+                lock (_s.Phones)
+                {
+                    _s.Phones.RemoveAll(p => p.Id == phoneId);
+                    known = new PairedPhone { Id = phoneId, Name = name, KeyProtected = PairedPhone.Protect(key), Since = DateTime.Now };
+                    _s.Phones.Add(known);
+                }
                 // The used code stops working as soon as the key exists.
                 _s.PairCode = Settings.NewCode();
                 // Layout: type (1 byte), 8 zero bytes where a capture time would be, key (32
@@ -393,7 +399,7 @@ public sealed class MirrorServer : IDisposable
     public void Forget(string phoneId)
     {
         // A session already running for that phone is not closed here.
-        _s.Phones.RemoveAll(p => p.Id == phoneId);
+        lock (_s.Phones) _s.Phones.RemoveAll(p => p.Id == phoneId);
         _s.Save();
         StateChanged?.Invoke();
     }
