@@ -17,8 +17,8 @@ public partial class App : Application {
         var culture = new System.Globalization.CultureInfo("en-US");
         System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
         System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = culture;
-        System.Threading.Thread.CurrentThread.CurrentCulture = culture;
-        System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
+        Thread.CurrentThread.CurrentCulture = culture;
+        Thread.CurrentThread.CurrentUICulture = culture;
         // OverrideMetadata may run only once per type, so this must stay in startup.
         FrameworkElement.LanguageProperty.OverrideMetadata(
             typeof(FrameworkElement), new FrameworkPropertyMetadata(

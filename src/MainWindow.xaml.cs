@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             if (_queued) return;
             _queued = true;
         }
-        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, Draw);
+        Dispatcher.BeginInvoke(DispatcherPriority.Render, Draw);
     }
 
     void Draw()

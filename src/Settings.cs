@@ -37,10 +37,10 @@ public sealed class Settings
     /// <summary>
     /// Six random bytes give 12 lowercase hex characters.
     /// </summary>
-    public string DeviceId { get; set; } = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
+    public string DeviceId { get; set; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
     public string DeviceName { get; set; } = Environment.MachineName;
     /// <summary>CSPRNG 掷码。不能用 new Random() 种子化：同一秒开机的多台设备会拿到同样的“随机”码。</summary>
-    public static string NewCode() => System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+    public static string NewCode() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
     /// <summary>
     /// The range is 0 to 999999. D6 keeps leading zeros, so 42 becomes "000042".
     /// </summary>

@@ -95,7 +95,7 @@ public sealed class MirrorServer : IDisposable
             if (nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
             foreach (var u in nic.GetIPProperties().UnicastAddresses)
             {
-                if (u.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || u.IPv4Mask is null) continue;
+                if (u.Address.AddressFamily != AddressFamily.InterNetwork || u.IPv4Mask is null) continue;
                 var ip = u.Address.GetAddressBytes(); var mask = u.IPv4Mask.GetAddressBytes();
                 for (int i = 0; i < 4; i++) ip[i] |= (byte)~mask[i];
                 yield return new IPAddress(ip);
@@ -346,7 +346,7 @@ public sealed class MirrorServer : IDisposable
         catch (Exception e) when (!_stop)
         {
             // Errors raised after Dispose set _stop fall to the bare catch and are not reported.
-            if (e is System.Security.Cryptography.AuthenticationTagMismatchException)
+            if (e is AuthenticationTagMismatchException)
             {
                 LastError = "The connection was tampered with";
                 Log.Warn($"phone at {ip}: a packet failed its check, closed");

@@ -163,7 +163,7 @@ public sealed unsafe class H264Decoder : IDisposable
             {
                 // A returned sample is disposed only when it differs from own, so own is never
                 // released twice.
-                if (odb.Sample != null && (own == null || odb.Sample!.NativePointer != own.NativePointer)) odb.Sample!.Dispose();
+                if (odb.Sample != null && (own == null || odb.Sample.NativePointer != own.NativePointer)) odb.Sample.Dispose();
                 odb.Events?.Dispose();
                 own?.Dispose();
             }

@@ -21,7 +21,7 @@ public static class Nv12
             byte* dp = dp0;
             // Each iteration writes two distinct rows, so parallel iterations never touch the same
             // destination bytes.
-            System.Threading.Tasks.Parallel.For(0, h / 2, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2) }, pair =>
+            Parallel.For(0, h / 2, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2) }, pair =>
             {
                 for (int sub = 0; sub < 2; sub++)
                 {
