@@ -185,8 +185,8 @@ public sealed class MirrorServer : IDisposable
 
             // 2. prove they hold the secret
             using var pd = JsonDocument.Parse(ReadLine(s, 1024));
-            var mine = Convert.FromBase64String(Str(pd.RootElement, "proof") ?? "");
-            if (!crypto.CheckProof("phone", mine))
+            var phoneProof = Convert.FromBase64String(Str(pd.RootElement, "proof") ?? "");
+            if (!crypto.CheckProof("phone", phoneProof))
             {
                 Reply(s, new { ok = false, reason = keyAuth ? "not paired" : "wrong code" });
                 Log.Info($"phone '{name}' at {ip}: {(keyAuth ? "key did not match" : "wrong code")}");
@@ -272,16 +272,16 @@ public sealed class MirrorServer : IDisposable
             long frames = 0, bytes = 0;
             long t0 = Environment.TickCount64;
 
-            void StoreFrame(ReadOnlySpan<byte> nv12, int sw, int shh, int stride)
+            void StoreFrame(ReadOnlySpan<byte> nv12, int surfaceWidth, int surfaceHeight, int stride)
             {
                 // Clipped to the smaller of the announced and decoded size, then rounded down to
                 // even because NV12 shares chroma across 2x2 pixels. For example, 1081 becomes
                 // 1080.
-                int w = Math.Min(VideoWidth, sw), h2 = Math.Min(VideoHeight, shh);
+                int w = Math.Min(VideoWidth, surfaceWidth), h2 = Math.Min(VideoHeight, surfaceHeight);
                 w &= ~1; h2 &= ~1;
                 // The same array is handed to FrameReady again for every frame of the same size.
                 if (bgra.Length != w * h2 * 4) bgra = new byte[w * h2 * 4];
-                Nv12.ToBgra(nv12, stride, shh, w, h2, bgra);
+                Nv12.ToBgra(nv12, stride, surfaceHeight, w, h2, bgra);
                 FrameReady?.Invoke(bgra, w, h2);
                 frames++;
             }
