@@ -49,7 +49,7 @@ public sealed class Settings
     public bool StartWithWindows { get; set; } = true;
     public bool KeepOnTop { get; set; }
 
-    /// <summary>文件传输保存目录。空字符串表示未设置。</summary>
+    /// <summary>截图保存目录。空字符串表示未设置（用“图片\MirrorDesk”）。</summary>
     public string SaveFolder { get; set; } = "";
 
     /// <summary>
