@@ -380,10 +380,10 @@ public partial class MainWindow : Window
     void LoadPhones()
     {
         PhoneList.Children.Clear();
-        PhonesEmpty.Visibility = _s.Phones.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // Sessions change the list on their own threads, so it is copied under its lock.
         PairedPhone[] phones;
         lock (_s.Phones) phones = _s.Phones.OrderByDescending(p => p.LastSeen).ToArray();
+        PhonesEmpty.Visibility = phones.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         foreach (var p in phones)
         {
             var forget = new Button { Content = "Forget", Style = (Style)FindResource("Ghost"), VerticalAlignment = VerticalAlignment.Center };

@@ -237,10 +237,10 @@ public sealed class MirrorServer : IDisposable
                 // A phone that sent no id gets 12 lowercase hex characters.
                 if (phoneId.Length == 0) phoneId = Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
                 // Pairing again replaces the older entry with the same id.
+                known = new PairedPhone { Id = phoneId, Name = name, KeyProtected = PairedPhone.Protect(key), Since = DateTime.Now };
                 lock (_s.Phones)
                 {
                     _s.Phones.RemoveAll(p => p.Id == phoneId);
-                    known = new PairedPhone { Id = phoneId, Name = name, KeyProtected = PairedPhone.Protect(key), Since = DateTime.Now };
                     _s.Phones.Add(known);
                 }
                 // The used code stops working as soon as the key exists.
